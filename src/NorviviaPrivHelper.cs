@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
 using UserPrivilege;
-using GudUsing;
+using GardetorUsing;
 using NorviviaClassExt;
 
 /// <summary>

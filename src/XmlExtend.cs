@@ -6,7 +6,7 @@ using System.Data;
 
 public static class XmlExtend
 {
-    public static List<XElement> GetChildElements(this List<XElement> lstXelement, XmlType xmlType, string[] values)
+    public static List<XElement> GetChildElements(this List<XElement> lstXelement, XmlType xmlType, params string[] values)
     {
         List<XElement> lstXe = new List<XElement>();
         foreach (XElement x in lstXelement)
@@ -20,7 +20,7 @@ public static class XmlExtend
         return lstXe;
     }
 
-    public static List<XElement> GetChildElements(this XElement xelement, XmlType xmlType, string[] values)
+    public static List<XElement> GetChildElements(this XElement xelement, XmlType xmlType, params string[] values)
     {
         List<XElement> lstXe = new List<XElement>();
         List<XElement> lstXElement = xelement.GetAllElements();

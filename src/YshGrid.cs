@@ -11,19 +11,18 @@ using DBAdapte;
 using Linger.Device;
 using AjaxPro;
 using UserPrivilege;
-using GudUsing;
+using GardetorUsing;
 using WebUsing;
 using Linger.Common;
-using YshClassExt;
+using NorviviaClassExt;
 
 using System.Xml.Linq;
 using System.Data.OleDb;
 
-using WebControls;
 using FreeGrid;
 
 
-public class YshGrid
+public class NorviviaGrid
 {
     #region Cache and Help
     public class Caches
@@ -130,7 +129,7 @@ public class YshGrid
     {
         if (string.IsNullOrEmpty(strFile)) return "";
 
-        using (YshDocument doc = new YshDocument(strId))
+        using (NorviviaDocument doc = new NorviviaDocument(strId))
         {
             string fileName = strFile.Contains("<") ? strFile : HttpContext.Current.Server.MapPath("/" + path + "/" + strFile + ".xml");
             doc.LoadFile(fileName, bDesign, false, null);
@@ -140,7 +139,7 @@ public class YshGrid
 
     object InnerCallDLL(string strDLL, JavaScriptArray arrArgs)
     {
-        GudUsing.YshDllUsing y = new GudUsing.YshDllUsing();
+        GardetorUsing.NorviviaDllUsing y = new GardetorUsing.NorviviaDllUsing();
         y.Parse(strDLL);
         if (arrArgs == null || arrArgs.Count == 0) return y.Invoke();
         return y.InvokeEx(arrArgs, AjaxProConvert);
@@ -385,7 +384,7 @@ public class YshGrid
                     strSQL = GetSQLStatement(strSQL);
                     DBAdapte.DBAdapter da = GetCurrDBManager().GetDBAdapter(strConn);
 
-                    GudUsing.ReaderHelper.GetFunc func = null;
+                    GardetorUsing.ReaderHelper.GetFunc func = null;
 
                     using (IDataReader reader = da.ExecuteReader(DBAdapte.DBHelper.Format(da, strSQL, ParamConverter.Parse(arr))))
                     {
@@ -424,7 +423,7 @@ public class YshGrid
         DBAdapte.DBAdapter da = GetCurrDBManager().GetDBAdapter(strConn);
         IDataReader reader = da.ExecuteReader(DBAdapte.DBHelper.Format(da, strSQL, ParamConverter.Parse(arrArgs)));
 
-        GudUsing.ReaderHelper.GetFunc func = null;
+        GardetorUsing.ReaderHelper.GetFunc func = null;
         try
         {
             List<List<object>> result = ReaderHelper.ReadList<List<object>>(reader, func ?? (
@@ -461,10 +460,10 @@ public class YshGrid
                 {
                     if (bXml) strSQL = GetSQLStatement(strSQL);
 
-                    strSQL = YshScriptParser.ParseSQL(da, new AjaxJsArray(arrArgs), strSQL);
+                    strSQL = NorviviaScriptParser.ParseSQL(da, new AjaxJsArray(arrArgs), strSQL);
 
-                    GudUsing.ReaderHelper.GetFunc func = null;
-                    GudUsing.ReaderHelper.CreateItemFunc<string> item = null;
+                    GardetorUsing.ReaderHelper.GetFunc func = null;
+                    GardetorUsing.ReaderHelper.CreateItemFunc<string> item = null;
                     using (IDataReader reader = da.ExecuteReader(strSQL))
                     {
                         return ReaderHelper.ReadDictionary<string, string>(reader,
@@ -490,11 +489,11 @@ public class YshGrid
         return AjaxHelper.UserExecute(
             delegate()
             {
-                GudUsing.YshDllUsing y = new GudUsing.YshDllUsing();
+                GardetorUsing.NorviviaDllUsing y = new GardetorUsing.NorviviaDllUsing();
                 y.Parse(strDLL);
-                y.strArg = YshScriptParser.ParseValue(new AjaxJsArray(arrArgs), y.strArg);
+                y.strArg = NorviviaScriptParser.ParseValue(new AjaxJsArray(arrArgs), y.strArg);
 
-                YshDocument doc = new YshDocument("temp");
+                NorviviaDocument doc = new NorviviaDocument("temp");
                 using(doc)
                 {
                     object result = y.Invoke(new object[] { doc });
@@ -629,7 +628,7 @@ public class YshGrid
             List<XElement> lstRelation = lstElement[1].GetAllElements();
 
             List<XElement> listServerToClient = lstRelation
-                .GetChildElements(XmlType.X_ELEMENT, "d");
+                .GetChildElements(XmlType.Name, "d");
             List<XElement> lstNode = lstElement[3].GetAllElements();
 
             foreach (XElement serverToClient in listServerToClient) //关系列表
@@ -643,9 +642,9 @@ public class YshGrid
                     foreach (Hashtable ht in dataList) //明细数据列表
                     {
                         JSData cellData = new JSData(ht);
-                        List<XElement> filterd = lstNode.GetChildElements(XmlType.X_ATTRIBUTE, "id", cellData.Id);
+                        List<XElement> filterd = lstNode.GetChildElements(XmlType.Attribute, "id", cellData.Id);
                         XElement cell = filterd[0];
-                        XElement clientToServer = cell.GetChildElements(XmlType.X_ELEMENT, "d")[0];
+                        XElement clientToServer = cell.GetChildElements(XmlType.Name, "d")[0];
                         DataSource src = new DataSource(clientToServer);
                         if (key.Db == src.Db && key.Src == src.Src)
                         {
@@ -893,7 +892,7 @@ public class YshGrid
         return faults;
     }
 
-    private static void GetControlJs(YshControl c, List<string> lstYsh, List<string> lstDom)
+    private static void GetControlJs(NorviviaControl c, List<string> lstYsh, List<string> lstDom)
     {
         if (!c.Id.Equals(string.Empty))
         {
@@ -901,7 +900,7 @@ public class YshGrid
             lstDom.Add("\"" + c.GetDomCtrlScript() + "\"");
         }
 
-        foreach (YshControl c1 in c.Children)
+        foreach (NorviviaControl c1 in c.Children)
         {
             GetControlJs(c1, lstYsh, lstDom);
         }
@@ -919,7 +918,7 @@ public class YshGrid
     /// <param name="fInit">页面元素加载前的对象属性初始化</param>
     /// <param name="bCheckRepeat">是否需要检查是否重复提交</param>
     public static bool LoadForDisplay(Type tYshGrid, Control p, string strFile,
-        YshDocument doc, DoFunc1<YshControl> fDo, GetFunc1<YshControl, YshDocument> fGetRoot, DoFunc1<YshDocument> fInit,
+        NorviviaDocument doc, DoFunc1<NorviviaControl> fDo, GetFunc1<NorviviaControl, NorviviaDocument> fGetRoot, DoFunc1<NorviviaDocument> fInit,
         bool bCheckRepeat)
     {
         Page page = System.Web.HttpContext.Current.Handler as Page;
@@ -941,11 +940,11 @@ public class YshGrid
         doc.LoadFile(page.Server.MapPath(strDir + strFile + ".xml"), false, true, null);
         if (null != fInit) fInit.Invoke(doc);
 
-        YshControl yMain = doc.GetMainControl();
+        NorviviaControl yMain = doc.GetMainControl();
         if (null != fDo)
         {
-            yMain.DoSomething(delegate(YshControl c) { fDo.Invoke(c); },
-                delegate(YshControl c) { return true; });
+            yMain.DoSomething(delegate(NorviviaControl c) { fDo.Invoke(c); },
+                delegate(NorviviaControl c) { return true; });
         }
 
         if (!doc.IsHasPagePriv) return false;
@@ -953,7 +952,7 @@ public class YshGrid
 
         doc.CreateWebControls();
 
-        YshControl yRoot = yMain;
+        NorviviaControl yRoot = yMain;
         if (null != fGetRoot) yRoot = fGetRoot.Invoke(doc);
 
         Control ctlRoot = yRoot.GetWebControl();
@@ -963,7 +962,7 @@ public class YshGrid
         string strJsEnd = "";
 
         yMain.DoSomething(
-            delegate(YshControl c)
+            delegate(NorviviaControl c)
             {
                 c.ShowWebControl();
 
@@ -997,7 +996,7 @@ public class YshGrid
                     strJsEnd += c.GetShowScript();
                 }
             },
-           delegate(YshControl c) { return true; }
+           delegate(NorviviaControl c) { return true; }
         );
 
         List<string> lstYsh = new List<string>();

@@ -579,6 +579,7 @@ namespace FreeGrid
             //未知
             if (!dictCreateFunc.ContainsKey(strType)) return null;
             NorviviaControl ctrl = dictCreateFunc[strType]();
+            if (null == ctrl) return null;
             ctrl.Document = doc;
             ctrl.IsDesignState = bDesign;
             ctrl.Parse(ndRoot);
@@ -595,7 +596,7 @@ namespace FreeGrid
         public static void Register(string strType, Assembly ass, string strClass)
         {
             // Type lookup ignores case and must succeed; any failure during lookup or construction
-            // makes the factory return null, and ParseXml then passes that null on.
+            // makes the factory return null, and ParseXml then returns null for that node.
             NorviviaControl Factory()
             {
                 try

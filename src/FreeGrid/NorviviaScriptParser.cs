@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using DBAdapte;
 using System.Text.RegularExpressions;
-using DBAdapte.Type;
 
 namespace FreeGrid
 {

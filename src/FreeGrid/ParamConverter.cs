@@ -2,9 +2,8 @@ using System;
 using System.Text.RegularExpressions;
 using System.Web.Script.Serialization;
 using System.Web;
-using GudUsing;
+using GardetorUsing;
 using WebUsing;
-using DBFactory;
 namespace FreeGrid
 {
     /// <summary>

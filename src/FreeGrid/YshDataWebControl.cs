@@ -2,17 +2,15 @@ using System;
 using System.Web.UI;
 using System.Web.UI.WebControls;
 using System.Data;
-using YshBaseConfig;
 using System.Web;
 using System.Web.UI.HtmlControls;
-using YshCommon;
-using YshClassExt;
-using YshSM;
-using System.Web.UI.MobileControls;
+using NorviviaCommon;
+using NorviviaClassExt;
+using NorviviaSM;
 
 namespace FreeGrid
 {
-    public abstract class YshUserControl:UserControl
+    public abstract class NorviviaUserControl:UserControl
     {
         private bool bEditable = false;
 
@@ -50,28 +48,28 @@ namespace FreeGrid
             return GetData();
         }
 
-        public virtual void DoDocumentReadyLoad(YshDocument doc)
+        public virtual void DoDocumentReadyLoad(NorviviaDocument doc)
         {
         }
 
-        public virtual void DoReadyLoad(YshDocument doc)
+        public virtual void DoReadyLoad(NorviviaDocument doc)
         {
         }
-	    public virtual Object DoLoad(YshDocument doc)
+	    public virtual Object DoLoad(NorviviaDocument doc)
         {
             return null;
         }
-        public virtual void DoDocumentLoadFinish(YshDocument doc)
+        public virtual void DoDocumentLoadFinish(NorviviaDocument doc)
         {
         }
 
-        public virtual void DoDocumentReadySave(YshDocument doc)
+        public virtual void DoDocumentReadySave(NorviviaDocument doc)
         {
         }
-        public virtual void DoSave(YshDocument doc)
+        public virtual void DoSave(NorviviaDocument doc)
         {
         }
-        public virtual void DoDocumentSaveFinish(YshDocument doc)
+        public virtual void DoDocumentSaveFinish(NorviviaDocument doc)
         {
         }
         public virtual void DoInit()
@@ -97,7 +95,7 @@ namespace FreeGrid
     /// <summary>
     /// Hosts a user control loaded from a file as one field. Document steps are forwarded to it.
     /// </summary>
-    public class YshAscxControl:YshSingleDataControl
+    public class YshAscxControl:NorviviaSingleDataControl
     {
         string strTag = "";
         string strAscx= "";
@@ -108,9 +106,9 @@ namespace FreeGrid
             strAscx = ascxname;
         }
 
-        private YshUserControl GetInnerControl()
+        private NorviviaUserControl GetInnerControl()
         {
-            return GetWebControl() as YshUserControl;
+            return GetWebControl() as NorviviaUserControl;
         }
 
         public override string GetDomCtrlScript()
@@ -124,7 +122,7 @@ namespace FreeGrid
         /// </summary>
         public override SaveType GetSaveType()
         {
-            YshUserControl y = GetInnerControl();
+            NorviviaUserControl y = GetInnerControl();
             if (null == y)
                 return SaveType.ePage;
             return y.GetSaveType();
@@ -143,7 +141,7 @@ namespace FreeGrid
             }
         }
 
-        public override void DoDocumentReadyLoad(YshDocument doc)
+        public override void DoDocumentReadyLoad(NorviviaDocument doc)
         {
             GetInnerControl().DoDocumentReadyLoad(doc);
         }
@@ -153,16 +151,16 @@ namespace FreeGrid
 	    /// returned value goes straight to the hosted control; otherwise the page's own load
 	    /// handles it and the return value is dropped.
 	    /// </summary>
-	    public override void DoLoad(YshDocument doc)
+	    public override void DoLoad(NorviviaDocument doc)
         {
-            YshUserControl u = GetInnerControl();
+            NorviviaUserControl u = GetInnerControl();
             Object o =u.DoLoad(doc);
             if( GetSaveType() == SaveType.eSelf )
                 u.SetData(o);
             else
                 base.DoLoad(doc);
         }
-        public override void DoDocumentLoadFinish(YshDocument doc)
+        public override void DoDocumentLoadFinish(NorviviaDocument doc)
         {
             GetInnerControl().DoDocumentLoadFinish(doc);
         }
@@ -171,17 +169,17 @@ namespace FreeGrid
         /// The save steps skip a missing hosted control. The load and display steps call it without
         /// a check, so they need the control to exist already.
         /// </summary>
-        public override void DoDocumentReadySave(YshDocument doc)
+        public override void DoDocumentReadySave(NorviviaDocument doc)
         {
             if( GetInnerControl() != null )
                 GetInnerControl().DoDocumentReadySave(doc);
         }
-        public override void DoSave(YshDocument doc)
+        public override void DoSave(NorviviaDocument doc)
         {
             if (GetInnerControl() != null)
                 GetInnerControl().DoSave(doc);
         }
-        public override void DoDocumentSaveFinish(YshDocument doc)
+        public override void DoDocumentSaveFinish(NorviviaDocument doc)
         {
             if (GetInnerControl() != null)
                 GetInnerControl().DoDocumentSaveFinish(doc);

@@ -1,13 +1,11 @@
 using System;
 using System.Web.UI;
 using System.Web.UI.WebControls;
-using YshBaseConfig;
 using System.Web;
 using System.Web.UI.HtmlControls;
-using YshCommon;
-using YshClassExt;
-using YshSM;
-using System.Web.UI.MobileControls;
+using NorviviaCommon;
+using NorviviaClassExt;
+using NorviviaSM;
 
 public enum XmlType
 {
@@ -21,7 +19,7 @@ namespace FreeGrid
     {
         object GetDataById(string strId);
     }
-    public enum YshDBColType
+    public enum NorviviaDBColType
     {
         eGeneral,
         eKey, 
