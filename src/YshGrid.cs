@@ -837,6 +837,7 @@ public class NorviviaGrid
             while (reader.Read())
             {
                 object o2 = reader[strKeyField];
+                bool bMatched = false;
 
                 while (nIndexLst1 < lst1.Count)
                 {
@@ -858,7 +859,9 @@ public class NorviviaGrid
                         }
 
                         my["CompareResult"] = bSame ? "same" : "diff";
+                        if (!bSame) faults.Add(my);
                         nIndexLst1++;
+                        bMatched = true;
                         break;
                     }
                     else if (iRet < 0) // o1 < o2
@@ -869,15 +872,18 @@ public class NorviviaGrid
                     }
                     else //o1 > o2
                     {
-                        //将先于当前的 加入失败列表
-                        MyAjaxObject ff = new MyAjaxObject();
-                        ff[strKeyField] = reader[strKeyField];
-                        ff["CompareResult"] = "only2";
-                        AddObjectField(ff, reader, lstCompare, "2");
-                        faults.Add(ff);
-
                         break;
                     }
+                }
+
+                if (!bMatched)
+                {
+                    //将先于当前的 加入失败列表
+                    MyAjaxObject ff = new MyAjaxObject();
+                    ff[strKeyField] = reader[strKeyField];
+                    ff["CompareResult"] = "only2";
+                    AddObjectField(ff, reader, lstCompare, "2");
+                    faults.Add(ff);
                 }
             }
 

@@ -137,12 +137,11 @@ namespace FreeGrid
                 DBAdapte.DBAdapter dba = NorviviaGrid.GetDBAdapter(string.Empty);
                 using (dba.Open())
                 {
-                    // Only existing rows are updated, so a missing section and node is not added,
-                    // yet the method still returns true. Nothing clears the cache here, so in DB
-                    // mode callers need SetConfigOvertime for later reads to see the new value.
-                    dba.ExecuteCommand("UPDATE dbPDPConfig SET cfgvalue={2} WHERE cfgname={1} AND cfggroup={0}", strSection, strNode, strValue);
-
-                    return true;
+                    // Only existing rows are updated, so a missing section and node is not added
+                    // and the method returns false. The cache is cleared so later reads see the value.
+                    int nCount = dba.ExecuteCommand("UPDATE dbPDPConfig SET cfgvalue={2} WHERE cfgname={1} AND cfggroup={0}", strSection, strNode, strValue);
+                    SetConfigOvertime();
+                    return nCount > 0;
                 }
             }
             else
