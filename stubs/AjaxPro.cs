@@ -142,7 +142,7 @@ namespace AjaxPro
             else if (o is DateTime) sb.Append("\"" + ((DateTime)o).ToString("yyyy-MM-dd HH:mm:ss") + "\"");
             else if (o is IFormattable) sb.Append(((IFormattable)o).ToString(null, CultureInfo.InvariantCulture));
             else if (o is JavaScriptObject) WriteMembers(sb, ((JavaScriptObject)o).Keys.Select(k => new KeyValuePair<string, object>(k, ((JavaScriptObject)o)[k])));
-            else if (o is IDictionary) WriteMembers(sb, ((IDictionary)o).Cast<DictionaryEntry>().Select(e => new KeyValuePair<string, object>(e.Key.ToString(), e.Value)));
+            else if (o is IDictionary) WriteMembers(sb, ((IDictionary)o).Keys.Cast<object>().Select(k => new KeyValuePair<string, object>(k.ToString(), ((IDictionary)o)[k])));
             else if (o is IEnumerable)
             {
                 sb.Append("[");

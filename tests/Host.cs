@@ -36,7 +36,7 @@ namespace Tests
                 {
                     Copy(Path.GetDirectoryName(strFile), Path.Combine(strDir, "bin"));
                 }
-                host = (Host)ApplicationHost.CreateApplicationHost(typeof(Host), "/", strDir);
+                host = (Host)ApplicationHost.CreateApplicationHost(typeof(Host), "/", strDir + "/");
             }
             string strError = host.Run(obj.GetType().FullName, strTest);
             Assert.True(null == strError, strError);

@@ -15,3 +15,11 @@ INSERT INTO tbUser VALUES (3, 'config', 'Configurer', 'base');
 INSERT INTO tbUser VALUES (4, 'clerk', 'Clerk', '');
 INSERT INTO tbUser VALUES (5, 'guest', 'Guest', '');
 INSERT INTO tbUserPriv VALUES (4, 'edit');
+
+-- Demo tables of the example site: a record and its related tags.
+CREATE TABLE tbDemo (id INTEGER PRIMARY KEY AUTOINCREMENT, title TEXT, price DECIMAL(10,2), secret TEXT);
+CREATE TABLE tbDemoTag (id INTEGER NOT NULL, tag TEXT NOT NULL);
+INSERT INTO tbDemo (title, price) VALUES ('First', 1.50);
+INSERT INTO tbDemo (title, price) VALUES ('Second', 2.25);
+INSERT INTO tbDemoTag VALUES (1, 'red');
+INSERT INTO tbDemoTag VALUES (1, 'blue');
