@@ -58,6 +58,7 @@ namespace GardetorUsing
 
         static string Transform(string strText, bool bEncrypt)
         {
+            if (strText.Length == 0) return "";
             using (Aes aes = Aes.Create())
             {
                 aes.Key = arrKey;

@@ -4,5 +4,6 @@
     {
         FreeGrid.NorviviaControl.Register("norvivia_dialog", () => new FreeGrid.NorviviaDialog());
         FreeGrid.NorviviaControl.Register("relatefields", () => new FreeGrid.NorviviaRelateFields());
+        FreeGrid.NorviviaControl.Register("text", () => new FreeGrid.YshAscxControl("text", "~/uc/Text.ascx"));
     }
 </script>
