@@ -68,7 +68,7 @@ namespace AjaxPro
     /// </summary>
     public class JavaScriptValue : IJavaScriptObject
     {
-        public object Value { get; private set; }
+        internal object Value { get; private set; }
 
         public JavaScriptValue(object oValue)
         {
@@ -97,7 +97,7 @@ namespace AjaxPro
     [AttributeUsage(AttributeTargets.Class)]
     public class JavaScriptConverterAttribute : Attribute
     {
-        public Type ConverterType { get; private set; }
+        internal Type ConverterType { get; private set; }
 
         public JavaScriptConverterAttribute(Type converterType)
         {

@@ -1,4 +1,4 @@
-// Stand-in for the maker's DBAdapte library: database access over ADO.NET, the provider and connection
+// Stand-in for the maker's DBAdapte, DBSearch and UserPrivilege libraries: database access over ADO.NET, the provider and connection
 // string taken from <connectionStrings> (Mono.Data.Sqlite here); written from its callers in src/.
 using System;
 using System.Collections;
@@ -14,8 +14,8 @@ namespace DBAdapte
 {
     public class AuditLog
     {
-        public string Type { get; private set; }
-        public string Text { get; private set; }
+        internal string Type { get; private set; }
+        internal string Text { get; private set; }
 
         public static AuditLog NewBusiness(string strType, string strText)
         {
@@ -32,7 +32,7 @@ namespace DBAdapte
         private DBAdapter dbLog = null;
         internal DBAdapterManager Manager = null;
 
-        public string ConnectionString { get; private set; }
+        internal string ConnectionString { get; private set; }
         public bool NeedAutoTransaction { get; set; } = true;
 
         public static DBAdapter FromConnCfg(string strName)
