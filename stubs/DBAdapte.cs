@@ -25,7 +25,6 @@ namespace DBAdapte
 
     public class DBAdapter
     {
-        static readonly Regex regMark = new Regex(@"\{(\d+)\}");
         private DbProviderFactory factory;
         private DbConnection conn = null;
         private DbTransaction trans = null;
@@ -80,7 +79,7 @@ namespace DBAdapte
             cmd.Transaction = trans;
             if (null != arrArgs && arrArgs.Length > 0)
             {
-                strSQL = regMark.Replace(strSQL, m => "@p" + m.Groups[1].Value);
+                strSQL = DBHelper.regMark.Replace(strSQL, m => "@p" + m.Groups[1].Value);
                 for (int i = 0; i < arrArgs.Length; i++)
                 {
                     DbParameter param = cmd.CreateParameter();
@@ -239,7 +238,7 @@ namespace DBAdapte
 
     public static class DBHelper
     {
-        static readonly Regex regMark = new Regex(@"\{(\d+)\}");
+        internal static readonly Regex regMark = new Regex(@"\{(\d+)\}");
 
         /// <summary>
         /// Replaces each {n} with the SQL literal of args[n].

@@ -32,10 +32,7 @@ namespace Tests
             {
                 string strDir = Path.Combine(Path.GetTempPath(), "freegrid-site-" + Guid.NewGuid().ToString("N"));
                 Copy(TestDb.WebDir, strDir);
-                foreach (string strFile in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory, "*.dll"))
-                {
-                    Copy(Path.GetDirectoryName(strFile), Path.Combine(strDir, "bin"));
-                }
+                Copy(AppDomain.CurrentDomain.BaseDirectory, Path.Combine(strDir, "bin"));
                 host = (Host)ApplicationHost.CreateApplicationHost(typeof(Host), "/", strDir + "/");
             }
             string strError = host.Run(obj.GetType().FullName, strTest);
