@@ -46,7 +46,7 @@ public class NorviviaGrid
             HttpContext context = HttpContext.Current;
             if (context == null) return new Caches();
             HttpSessionState session = context.Session;
-            if (session == null) return null;
+            if (session == null) return new Caches();
             Caches caches = session["YshGridCache"] as Caches;
             if (caches == null)
             {
@@ -131,7 +131,7 @@ public class NorviviaGrid
 
         using (NorviviaDocument doc = new NorviviaDocument(strId))
         {
-            string fileName = strFile.Contains("<") ? strFile : HttpContext.Current.Server.MapPath("/" + path + "/" + strFile + ".xml");
+            string fileName = strFile.Contains("<") ? strFile : HttpContext.Current.Server.MapPath("/" + CheckFileName(path + "/" + strFile) + ".xml");
             doc.LoadFile(fileName, bDesign, false, null);
             return doc.GetJSON(bDesign);
         }
@@ -143,6 +143,15 @@ public class NorviviaGrid
         y.Parse(strDLL);
         if (arrArgs == null || arrArgs.Count == 0) return y.Invoke();
         return y.InvokeEx(arrArgs, AjaxProConvert);
+    }
+
+    /// <summary>
+    /// 页面配置文件名不能离开其目录
+    /// </summary>
+    static string CheckFileName(string strFile)
+    {
+        if (strFile.Contains("..")) throw new CanSeeExcept("无效的文件名：" + strFile);
+        return strFile;
     }
 
     public static string GetSQLStatement(string strSQLFlag)
@@ -230,7 +239,7 @@ public class NorviviaGrid
                 {
                     strDLL = o["dll"].ToString();
                     arrArgs = o["args"] as JavaScriptArray;
-                    for (int i = 0; i < arrArgs.Count; i++)
+                    for (int i = 0; null != arrArgs && i < arrArgs.Count; i++)
                     {
                         string s = arrArgs[i].ToStr();
                         if(s.StartsWith("@return")){
@@ -623,7 +632,7 @@ public class NorviviaGrid
             var requestList = arrRequest.GetList();
             var dataList = arrData.GetList();
             string docid = requestList.GetKeyValue("f");
-            string path = string.Format("{0}conn\\gridxml\\{1}.xml", AppDomain.CurrentDomain.BaseDirectory, docid);
+            string path = string.Format("{0}conn\\gridxml\\{1}.xml", AppDomain.CurrentDomain.BaseDirectory, CheckFileName(docid));
             List<XElement> lstElement = GetXmlElements(path);
             List<XElement> lstRelation = lstElement[1].GetAllElements();
 
@@ -705,7 +714,7 @@ public class NorviviaGrid
         try
         {
             string path = string.Format("Provider=Microsoft.Jet.OLEDB.4.0;Extended Properties=\"Excel 8.0;HDR=NO;IMEX=1\";data source={0}UploadFiles\\{1}", AppDomain.CurrentDomain.BaseDirectory, filePath);
-            string strExcel = string.Format("select {0} from [{1}$]", "*", sheetName);
+            string strExcel = string.Format("select {0} from [{1}$]", selectCols, sheetName);
             OleDbDataAdapter cmd = new OleDbDataAdapter(strExcel, path);
             DataSet ds = new DataSet();
             cmd.Fill(ds);
@@ -943,7 +952,7 @@ public class NorviviaGrid
 
         string strDir = "/conn/gridxml/";
         if (strFile.IndexOf("uc") == 0) strDir = "/conn/complexxml/";
-        doc.LoadFile(page.Server.MapPath(strDir + strFile + ".xml"), false, true, null);
+        doc.LoadFile(page.Server.MapPath(strDir + CheckFileName(strFile) + ".xml"), false, true, null);
         if (null != fInit) fInit.Invoke(doc);
 
         NorviviaControl yMain = doc.GetMainControl();
@@ -1053,7 +1062,7 @@ public class NorviviaGrid
                 keys, ","
                 , delegate(string key)
                 {
-                    return "{key:'" + key + "',value:'"
+                    return "{key:'" + ClientHelper.GetClientScript(key).Replace("'", "\\'") + "',value:'"
                         + ClientHelper.GetClientScript(hr.QueryString[key]).Replace("'", "\\'") + "'}";
                 }
             )

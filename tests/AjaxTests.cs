@@ -46,6 +46,7 @@ namespace Tests
                     Assert.Contains("colrelations : [{db0:\"\",src0:\"tbDemo\",col0:\"id\",db1:\"\",src1:\"tbDemoTag\",col1:\"id\"}],ctrls:{tag:\"norvivia_dialog\",id:\"dlg\"", strDesign);
                     Assert.Contains(",loadstart : \"\",loadend : \"\",savestart : \"\"", strDesign);
                     Assert.StartsWith("{ ctrls:{tag:\"norvivia_dialog\",id:\"d_dlg\",name:\"dlg\"", Text(Web.Ajax("LoadXml", "{\"strId\":\"d\",\"strFile\":\"demo\",\"bDesign\":false}")));
+                    Assert.Equal("500 {\"error\":\"无效的文件名：conn/gridxml/../gridxml/demo\"}", Web.Ajax("LoadXml", "{\"strId\":\"d\",\"strFile\":\"../gridxml/demo\",\"bDesign\":true}"));
                 }
                 finally
                 {
@@ -79,8 +80,8 @@ namespace Tests
                 Web.SignIn(4);
                 Assert.Equal("[true,[3,7]]", Web.Ajax("Executes", "{\"arrDLL\":[{\"dll\":\"Tests.AjaxTests.Add\",\"args\":[1,2]},"
                     + "{\"dll\":\"Tests.AjaxTests.Add\",\"args\":[3,4]}],\"bCheckUser\":true}"));
-                Assert.Equal("[true,[3,13]]", Web.Ajax("ExecutesEx", "{\"arrDLL\":[{\"dll\":\"Tests.AjaxTests.Add\",\"args\":[1,2]},"
-                    + "{\"dll\":\"Tests.AjaxTests.Add\",\"args\":[\"@return0\",10]}],\"bCheckUser\":true}"));
+                Assert.Equal("[true,[3,13,\"127.0.0.1\"]]", Web.Ajax("ExecutesEx", "{\"arrDLL\":[{\"dll\":\"Tests.AjaxTests.Add\",\"args\":[1,2]},"
+                    + "{\"dll\":\"Tests.AjaxTests.Add\",\"args\":[\"@return0\",10]},{\"dll\":\"Tests.PageTests.ClientIP\",\"args\":null}],\"bCheckUser\":true}"));
             }
         }
 
@@ -137,6 +138,8 @@ namespace Tests
                     + "\"arrData\":[{\"id\":\"title\",\"value\":\"Changed\"}]}"));
                 Assert.Equal("\"true\"", Web.Ajax("Save", "{\"arrRequest\":[{\"key\":\"f\",\"value\":\"demo\"}],"
                     + "\"arrData\":[{\"id\":\"title\",\"value\":\"New\"},{\"id\":\"price\",\"value\":\"3\"}]}"));
+                Assert.Contains("无效的文件名", Web.Ajax("Save", "{\"arrRequest\":[{\"key\":\"f\",\"value\":\"..\\\\gridxml\\\\demo\"}],"
+                    + "\"arrData\":[{\"id\":\"title\",\"value\":\"Outside\"}]}"));
                 Assert.Equal("First,Changed,New 3", TestDb.Scalar("SELECT group_concat(title) || ' ' || max(price) FROM tbDemo"));
             }
         }
