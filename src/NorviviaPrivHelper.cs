@@ -83,6 +83,7 @@ public class NorviviaPrivHelper
         foreach (Match m in mc)
         {
             priv = m.Groups[1].Value.Trim();
+            strPrivStr = strPrivStr.Replace(m.Value, "[" + priv + "]");
             if (!privList.Contains(priv))
                 privList.Add(priv);
         }

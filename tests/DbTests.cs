@@ -45,6 +45,7 @@ namespace Tests
                 HttpContext.Current.Session["flag"] = "1";
                 Assert.True(new NorviviaPrivHelper(1, false).Judge("[admin]"));
                 Assert.False(new NorviviaPrivHelper(1, false).Judge("[audit]"));
+                Assert.True(new NorviviaPrivHelper(1, false).Judge("[ admin ] && ![ audit ]"));
                 Assert.True(new NorviviaPrivHelper(2, false).Judge("[audit]"));
                 Assert.True(new NorviviaPrivHelper(3, false).Judge("[base] && ![admin]"));
                 NorviviaPrivHelper clerk = new NorviviaPrivHelper(4, false);

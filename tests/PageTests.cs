@@ -78,6 +78,7 @@ namespace Tests
                 Web.SignIn(2);
                 Assert.Contains("privs:{visible:\"[admin] || [edit]\"},isVisible:false", Page("f=demo&id=1"));
                 Assert.Contains("未检测到加密狗", Web.Send("Default.aspx", "f=demo&id=1", null));
+                Assert.Contains("无效的文件名：../gridxml/demo", Page("f=../gridxml/demo&id=1"));
             }
         }
 
@@ -111,6 +112,22 @@ namespace Tests
                 Assert.Equal("2", TestDb.Scalar("SELECT group_concat(id) FROM tbDemo"));
                 Assert.Equal(0L, TestDb.Scalar("SELECT COUNT(*) FROM tbDemoTag"));
                 Assert.Equal("【数据删除】页面:Demo record,ID:1", TestDb.Scalar("SELECT logtext FROM tbAuditLog", "ConnLog"));
+            }
+            using (new TestDb("INSERT INTO tbDemoTag VALUES (2, 'red')"))
+            {
+                // A page keyed by a request value, with no auto key: no ID to log.
+                HttpContext.Current.Handler = new System.Web.UI.Page();
+                using (DBAdapte.DBAdapterManager manager = NorviviaGrid.CreateDBManager())
+                {
+                    PDPTimeDog.PlugLocalDog(true);
+                    FreeGrid.NorviviaDocument doc = new FreeGrid.NorviviaDocument("d");
+                    doc.LoadFile("<page><init><i id='t' type='request' arg='tag'/></init><datakey><d db='' src='tbDemoTag' col='tag' i='t' type='1'/></datakey></page>", false, false, null);
+                    PDPTimeDog.PlugLocalDog(false);
+                    doc.SetRequestInit("tag", "red");
+                    doc.Delete(false);
+                    manager.CommitTransaction();
+                }
+                Assert.Equal("blue", TestDb.Scalar("SELECT group_concat(tag) FROM tbDemoTag"));
             }
         }
 
@@ -151,8 +168,8 @@ namespace Tests
                 Assert.True(page.ClientScript.IsClientScriptBlockRegistered(page.GetType(), "BackData"));
                 Assert.Equal(new object[] { "t", 1.5, 2 }, AjaxHelper.OutputCurve("t", new PartDataCurve(1.5, 2)).ToArray());
                 Assert.Equal(new object[] { 3 }, AjaxHelper.OutputCurve("", new PartDataCurve(3)).ToArray());
-                Assert.Equal("\r\nvar arrRequest=[{key:'f',value:'demo'},{key:'q',value:'it\\'s \\\"x\\\"'}];",
-                    NorviviaGrid.GetRequest(new HttpRequest("", "http://127.0.0.1/Default.aspx", "f=demo&q=it's+\"x\"")));
+                Assert.Equal("\r\nvar arrRequest=[{key:'f',value:'demo'},{key:'q',value:'it\\'s \\\"x\\\"'},{key:'a\\'b',value:'1'}];",
+                    NorviviaGrid.GetRequest(new HttpRequest("", "http://127.0.0.1/Default.aspx", "f=demo&q=it's+\"x\"&a'b=1")));
 
                 Web.SignIn(4);
                 Assert.Equal("[true,\"198.51.100.7\"]", Web.Send("ajaxpro/NorviviaGrid,FreeGrid.ashx", "", "{\"strDLL\":\"Tests.PageTests.ClientIP\"}",

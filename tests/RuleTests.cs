@@ -27,12 +27,14 @@ namespace Tests
     public class RuleTests
     {
         const string strPage = "<page><init><i id='rid' type='request' arg='id'/></init>"
-            + "<show><norvivia_dialog id='dlg'><c><relatefields id='rel'/><unknown id='x'/></c></norvivia_dialog></show></page>";
+            + "<show><norvivia_dialog id='dlg' name='say \"hi\"' desc='a\\b'><sa w='\"x\"'/><s font-family='\"Arial\"'/>"
+            + "<c><relatefields id='rel'/><unknown id='x'/><broken id='b'/></c></norvivia_dialog></show></page>";
 
         static NorviviaDocument LoadPage(string strId)
         {
             NorviviaControl.Register("norvivia_dialog", () => new NorviviaDialog());
             NorviviaControl.Register("relatefields", () => new NorviviaRelateFields());
+            NorviviaControl.Register("broken", typeof(NorviviaDialog).Assembly, "FreeGrid.NoSuchControl");
             NorviviaDogInfo.PDPTimeDog.PlugLocalDog(true);
             NorviviaDocument doc = new NorviviaDocument(strId);
             doc.LoadFile(strPage, false, false, null);
@@ -102,7 +104,10 @@ namespace Tests
             NorviviaDogInfo.PDPTimeDog.PlugLocalDog(false);
             NorviviaDocument doc = new NorviviaDocument("d3");
             Assert.Throws<GardetorUsing.CanSeeExcept>(() => doc.LoadFile(strPage, true, false, null));
-            Assert.StartsWith("{ init : [{ id:\"rid\",type:\"request\",arg:\"id\"}]", LoadPage("d3").GetJSON(true));
+            string strJson = LoadPage("d3").GetJSON(true);
+            Assert.StartsWith("{ init : [{ id:\"rid\",type:\"request\",arg:\"id\"}]", strJson);
+            Assert.Contains("name:\"say \\\"hi\\\"\",desc:\"a\\\\b\"", strJson);
+            Assert.Contains("selfattr:{\"w\":\"\\\"x\\\"\"},styles:{\"font-family\":\"\\\"Arial\\\"\"}", strJson);
         }
     }
 }

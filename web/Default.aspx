@@ -31,7 +31,7 @@
         try
         {
             fDo();
-            lblMsg.Text = strDone + " ID:" + doc.GetRequestInit()[doc.GetMainRequestID()];
+            lblMsg.Text = strDone + " ID:" + NorviviaClassExt.ClassExt.GetValue(doc.GetRequestInit(), doc.GetMainRequestID(), "");
         }
         catch (Exception ex)
         {

@@ -68,7 +68,8 @@ namespace FreeGrid
             {
                 // When loading fails, cfg is left null and the read is tried again on the next
                 // call, so a table that stays broken is queried and logged on every lookup.
-                if (null == cfg || !cfg.IsUseful)//缓存配置信息
+                Config cfgRead = cfg;
+                if (null == cfgRead || !cfgRead.IsUseful)//缓存配置信息
                 {
                     try
                     {
@@ -77,8 +78,9 @@ namespace FreeGrid
                         {
                             using (IDataReader dr = dba.ExecuteReader("SELECT cfggroup,cfgname,cfgvalue FROM dbPDPConfig ORDER BY cfggroup,cfgname"))
                             {
-                                cfg = new Config();
-                                cfg.IsUseful = true;
+                                // Filled aside and published whole: other requests never see it half filled.
+                                cfgRead = new Config();
+                                cfgRead.IsUseful = true;
 
                                 string strSectionPrev = string.Empty;
                                 while (dr.Read())
@@ -93,13 +95,14 @@ namespace FreeGrid
                                     // earlier entries.
                                     if (strTheGroup != strSectionPrev)//遇到新的组
                                     {
-                                        cfg.All[strTheGroup] = new Dictionary<string, string>();
+                                        cfgRead.All[strTheGroup] = new Dictionary<string, string>();
                                     }
 
-                                    cfg.All[strTheGroup][strGroupName] = strGroupValue;
+                                    cfgRead.All[strTheGroup][strGroupName] = strGroupValue;
 
                                     strSectionPrev = strTheGroup;
                                 }
+                                cfg = cfgRead;
                             }
                         }
                     }
@@ -108,14 +111,14 @@ namespace FreeGrid
                         GardetorUsing.ExceptHelper.Log(ex);
                         // A cache that was only partly filled is thrown away, so lookups return
                         // empty strings until a reload works.
-                        cfg = null;
+                        cfg = cfgRead = null;
                     }
                 }
 
-                if (null == cfg)
+                if (null == cfgRead)
                     return string.Empty;
 
-                return  cfg.GetConfig(strSection, strNode);
+                return  cfgRead.GetConfig(strSection, strNode);
             }
             else
             {

@@ -473,7 +473,7 @@ namespace FreeGrid
             if (bDesign) strId = "id:\"" + Id + "\",";
             else strId = "id:\"" + ClientID + "\",";
             sb.Append(string.Format("tag:\"{0}\",{1}name:\"{2}\",desc:\"{3}\",descr:\"{5}\",alwaysenable:\"{4}\"",
-                 GetTag(), strId, Name, Description, bAlwaysEditable ? "1" : "", Descr));//url encode
+                 GetTag(), strId, ClientHelper.GetClientScript(Name), ClientHelper.GetClientScript(Description), bAlwaysEditable ? "1" : "", ClientHelper.GetClientScript(Descr)));//url encode
             string strAttrs = StringHelper.LinkArray<KeyValuePair<string, string>>(dictAttribute, ",", kv =>
             {
                 return "\"" + kv.Key + "\":\"" + ClientHelper.GetClientScript(kv.Value) + "\"";
@@ -486,14 +486,14 @@ namespace FreeGrid
             AppendJson(sb, "attrs", strAttrs, false);
             AppendJson(sb, "selfattr", StringHelper.LinkArray<KeyValuePair<string, string>>(dictSelfAttr, ",", kv =>
             {
-                return "\"" + kv.Key + "\":\"" + kv.Value + "\"";
+                return "\"" + kv.Key + "\":\"" + ClientHelper.GetClientScript(kv.Value) + "\"";
             }, kv =>
             {
                 return !bDesign && kv.Value.Length == 0;
             }), false);
             AppendJson(sb, "styles", LinkArray<string, string>(dictStyle, ",", kv =>
             {
-                return "\"" + kv.Key + "\":\"" + kv.Value + "\"";
+                return "\"" + kv.Key + "\":\"" + ClientHelper.GetClientScript(kv.Value) + "\"";
             }, kv =>
             {
                 return !bDesign && kv.Value.ToStr().Length == 0;

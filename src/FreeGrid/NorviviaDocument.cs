@@ -316,7 +316,7 @@ namespace FreeGrid
             int nMillSecond = int.Parse(sSpan[0]);
             DateTime now = DateTime.Now;
             TimeSpan span = now - sTime;
-            if (span.TotalMilliseconds - nMillSecond / (1000d) > 60000)
+            if (span.TotalMilliseconds - nMillSecond > 60000)
             {//超过这么长时间报错
                 throw new GardetorUsing.CanSeeExcept("请求已超时，请重新发送");
             }
@@ -454,7 +454,7 @@ namespace FreeGrid
                 s.Delete(this);
             }
             CallDllMethod(strDeleteEnd);
-            NorviviaGrid.GetCurrDBManager().GetDBAdapter("ConnMain").AddAuditLog(DBAdapte.AuditLog.NewBusiness("数据删除", string.Format("【数据删除】页面:{0},ID:{1}", ShowDesc, GetRequestInit()[GetMainRequestID()])));
+            if (!string.IsNullOrEmpty(GetMainRequestID())) NorviviaGrid.GetCurrDBManager().GetDBAdapter("ConnMain").AddAuditLog(DBAdapte.AuditLog.NewBusiness("数据删除", string.Format("【数据删除】页面:{0},ID:{1}", ShowDesc, GetRequestInit()[GetMainRequestID()])));
         }
         public string GetMainRequestID()
         {
