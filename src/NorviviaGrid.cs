@@ -938,7 +938,7 @@ public class NorviviaGrid
     {
         Page page = System.Web.HttpContext.Current.Handler as Page;
 
-        JqPro.Utility.RegisterTypeForAjax(tYshGrid);
+        AjaxPro.Utility.RegisterTypeForAjax(tYshGrid);
 
         doc.SetPage(page);
 

@@ -1,5 +1,5 @@
 // Stand-in for the AjaxPro library: JSON object model, serializer, deserializer and the handler that
-// runs [AjaxMethod] methods (mapped on ajaxpro/*.ashx in Web.config); JqPro.Utility registers its client
+// runs [AjaxMethod] methods (mapped on ajaxpro/*.ashx in Web.config); Utility registers its client
 // proxy on a page. Written from its callers in src/; JSON text is read with System.Web.Extensions.
 using System;
 using System.Collections;
@@ -290,14 +290,11 @@ namespace AjaxPro
             return sb.ToString();
         }
     }
-}
 
-namespace JqPro
-{
     public static class Utility
     {
         /// <summary>
-        /// Includes the type's client proxy (served by AjaxPro.AjaxHandler) in the current page.
+        /// Includes the type's client proxy (served by AjaxHandler) in the current page.
         /// </summary>
         public static void RegisterTypeForAjax(Type type)
         {
