@@ -72,7 +72,7 @@ public class NorviviaGrid
     }
     #endregion
 
-    #region Cache and Help
+    #region Ajax and DB
     [AjaxMethod(HttpSessionStateRequirement.Read)]
     public string LoadXml(string strId, string strFile, bool bDesign)
     {
@@ -139,10 +139,10 @@ public class NorviviaGrid
 
     object InnerCallDLL(string strDLL, JavaScriptArray arrArgs)
     {
-        GardetorUsing.NorviviaDllUsing y = new GardetorUsing.NorviviaDllUsing();
-        y.Parse(strDLL);
-        if (arrArgs == null || arrArgs.Count == 0) return y.Invoke();
-        return y.InvokeEx(arrArgs, AjaxProConvert);
+        GardetorUsing.NorviviaDllUsing dll = new GardetorUsing.NorviviaDllUsing();
+        dll.Parse(strDLL);
+        if (arrArgs == null || arrArgs.Count == 0) return dll.Invoke();
+        return dll.InvokeEx(arrArgs, AjaxProConvert);
     }
 
     /// <summary>
@@ -271,9 +271,9 @@ public class NorviviaGrid
 
     public class AjaxRealParameter
     {
-        private object v = null;
-        public AjaxRealParameter(object o) { v = o; }
-        public object Value { get { return v; } }
+        private object oValue = null;
+        public AjaxRealParameter(object o) { oValue = o; }
+        public object Value { get { return oValue; } }
     }
 
     [AjaxMethod(HttpSessionStateRequirement.Read)]
@@ -498,14 +498,14 @@ public class NorviviaGrid
         return AjaxHelper.UserExecute(
             delegate()
             {
-                GardetorUsing.NorviviaDllUsing y = new GardetorUsing.NorviviaDllUsing();
-                y.Parse(strDLL);
-                y.strArg = NorviviaScriptParser.ParseValue(new AjaxJsArray(arrArgs), y.strArg);
+                GardetorUsing.NorviviaDllUsing dll = new GardetorUsing.NorviviaDllUsing();
+                dll.Parse(strDLL);
+                dll.strArg = NorviviaScriptParser.ParseValue(new AjaxJsArray(arrArgs), dll.strArg);
 
                 NorviviaDocument doc = new NorviviaDocument("temp");
                 using(doc)
                 {
-                    object result = y.Invoke(new object[] { doc });
+                    object result = dll.Invoke(new object[] { doc });
                     return result as Dictionary<string, string>;
                 }
             },
@@ -929,7 +929,7 @@ public class NorviviaGrid
     /// <param name="strFile">页面配置</param>
     /// <param name="doc">页面对象</param>
     /// <param name="fDo">当权限验证通过时执行</param>
-    /// <param name="fGetRoot">获取用于显示的根元素，为Null时，取YshDocument.GetMainControl()</param>
+    /// <param name="fGetRoot">获取用于显示的根元素，为Null时，取NorviviaDocument.GetMainControl()</param>
     /// <param name="fInit">页面元素加载前的对象属性初始化</param>
     /// <param name="bCheckRepeat">是否需要检查是否重复提交</param>
     public static bool LoadForDisplay(Type tYshGrid, Control p, string strFile,

@@ -11,16 +11,16 @@ public class JSDataKey
     public string Param { get; set; }
     public string Type { get; set; }
 
-    public JSDataKey(XElement xlement)
+    public JSDataKey(XElement xElement)
     {
         try
         {
-            Id = xlement.GetAttribute("id");
-            Db = xlement.GetAttribute("db");
-            Src = xlement.GetAttribute("src");
-            Col = xlement.GetAttribute("col");
-            Param = xlement.GetAttribute("i");
-            Type = xlement.GetAttribute("type");
+            Id = xElement.GetAttribute("id");
+            Db = xElement.GetAttribute("db");
+            Src = xElement.GetAttribute("src");
+            Col = xElement.GetAttribute("col");
+            Param = xElement.GetAttribute("i");
+            Type = xElement.GetAttribute("type");
         }
         catch (Exception) { Init(); }
 

@@ -6,7 +6,7 @@ namespace FreeGrid
 {
     public class ConfigHelper
     {
-        #region Cofnig类
+        #region Config类
         private class Config
         {
             /// <summary>

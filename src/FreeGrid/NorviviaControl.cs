@@ -19,11 +19,11 @@ namespace FreeGrid
     /// </summary>
     public abstract class NorviviaControl : NorviviaDataUnit
     {
-        private bool bf = false;
+        private bool bDesignState = false;
         public bool IsDesignState
         {
-            get { return bf; }
-            set { bf = value; }
+            get { return bDesignState; }
+            set { bDesignState = value; }
         }
         public abstract string GetTag();
         protected abstract Control CreateWebSelf(Page p);

@@ -420,9 +420,9 @@ namespace FreeGrid
         private object CallDllMethod(string strDll)
         {
             if (string.IsNullOrEmpty(strDll)) return null;
-            NorviviaDllUsing using2003 = new NorviviaDllUsing();
-            using2003.Parse(strDll);
-            return using2003.Invoke(this);
+            NorviviaDllUsing dll = new NorviviaDllUsing();
+            dll.Parse(strDll);
+            return dll.Invoke(this);
         }
         /// <param name="bCheckRepeat">是否检查重复提交</param>
         public void Save(bool bCheckRepeat)

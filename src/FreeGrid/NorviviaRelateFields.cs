@@ -23,7 +23,7 @@ namespace FreeGrid
             return new System.Web.UI.WebControls.HiddenField();
         }
 
-        private System.Web.UI.WebControls.HiddenField GetInnerContrl()
+        private System.Web.UI.WebControls.HiddenField GetInnerControl()
         {
             return GetWebControl() as System.Web.UI.WebControls.HiddenField;
         }
@@ -72,7 +72,7 @@ namespace FreeGrid
                             strResult += o.ToString() + ",";
                     }
                 }
-                GetInnerContrl().Value = string.IsNullOrEmpty(strResult) ? strResult : strResult.Substring(0, strResult.Length - 1);
+                GetInnerControl().Value = string.IsNullOrEmpty(strResult) ? strResult : strResult.Substring(0, strResult.Length - 1);
             }
         }
 
@@ -90,7 +90,7 @@ namespace FreeGrid
             strDeleteSQL = NorviviaGrid.GetSQLStatement(strDeleteSQL.ToString());
             strInsertSQL = NorviviaGrid.GetSQLStatement(strInsertSQL.ToString());
 
-            String strFields = GetInnerContrl().Value;
+            String strFields = GetInnerControl().Value;
             DBAdapter db = doc.GetDBAdapter(strDB);
             List<string> lstSQL = new List<string>();
             lstSQL.Add(NorviviaScriptParser.ParseSQL(db, doc, strDeleteSQL));

@@ -14,15 +14,15 @@ namespace FreeGrid
     {
         private bool bEditable = false;
 
-        private YshAscxControl cz;
+        private YshAscxControl cDataControl;
 
         public abstract void SetData(Object o);
         public abstract Object GetData();
 
         public YshAscxControl DataControl
         {
-            get { return cz; }
-            set { cz = value; }
+            get { return cDataControl; }
+            set { cDataControl = value; }
         }
 
         public bool Editable
@@ -122,10 +122,10 @@ namespace FreeGrid
         /// </summary>
         public override SaveType GetSaveType()
         {
-            NorviviaUserControl y = GetInnerControl();
-            if (null == y)
+            NorviviaUserControl uc = GetInnerControl();
+            if (null == uc)
                 return SaveType.ePage;
-            return y.GetSaveType();
+            return uc.GetSaveType();
         }
 
         /// <summary>
@@ -153,10 +153,10 @@ namespace FreeGrid
 	    /// </summary>
 	    public override void DoLoad(NorviviaDocument doc)
         {
-            NorviviaUserControl u = GetInnerControl();
-            Object o =u.DoLoad(doc);
+            NorviviaUserControl uc = GetInnerControl();
+            Object o =uc.DoLoad(doc);
             if( GetSaveType() == SaveType.eSelf )
-                u.SetData(o);
+                uc.SetData(o);
             else
                 base.DoLoad(doc);
         }
