@@ -393,12 +393,10 @@ public class NorviviaGrid
                     strSQL = GetSQLStatement(strSQL);
                     DBAdapte.DBAdapter da = GetCurrDBManager().GetDBAdapter(strConn);
 
-                    GardetorUsing.ReaderHelper.GetFunc func = null;
-
                     using (IDataReader reader = da.ExecuteReader(DBAdapte.DBHelper.Format(da, strSQL, ParamConverter.Parse(arr))))
                     {
-                        result.Add(ReaderHelper.ReadList<JavaScriptArray>(reader, func ?? (
-                            func = delegate
+                        result.Add(ReaderHelper.ReadList<JavaScriptArray>(reader,
+                            delegate
                             {
                                 JavaScriptArray javaScriptArray = new JavaScriptArray();
                                 for (int i = 0; i < reader.FieldCount; i++)
@@ -408,7 +406,7 @@ public class NorviviaGrid
                                     else javaScriptArray.Add(value);
                                 }
                                 return javaScriptArray;
-                            })
+                            }
                         ));
                     }
                 }
@@ -432,11 +430,10 @@ public class NorviviaGrid
         DBAdapte.DBAdapter da = GetCurrDBManager().GetDBAdapter(strConn);
         IDataReader reader = da.ExecuteReader(DBAdapte.DBHelper.Format(da, strSQL, ParamConverter.Parse(arrArgs)));
 
-        GardetorUsing.ReaderHelper.GetFunc func = null;
         try
         {
-            List<List<object>> result = ReaderHelper.ReadList<List<object>>(reader, func ?? (
-                func = delegate
+            List<List<object>> result = ReaderHelper.ReadList<List<object>>(reader,
+                delegate
                 {
                     List<object> list = new List<object>();
                     for (int i = 0; i < reader.FieldCount; i++)
@@ -447,7 +444,7 @@ public class NorviviaGrid
                     }
 
                     return list;
-                })
+                }
             );
 
             return result;
@@ -471,19 +468,17 @@ public class NorviviaGrid
 
                     strSQL = NorviviaScriptParser.ParseSQL(da, new AjaxJsArray(arrArgs), strSQL);
 
-                    GardetorUsing.ReaderHelper.GetFunc func = null;
-                    GardetorUsing.ReaderHelper.CreateItemFunc<string> item = null;
                     using (IDataReader reader = da.ExecuteReader(strSQL))
                     {
                         return ReaderHelper.ReadDictionary<string, string>(reader,
-                            func ?? (func = delegate
+                            delegate
                             {
                                 return reader[0].ToString();
-                            }),
-                            item ?? (item = delegate
+                            },
+                            delegate
                             {
                                 return reader[1].ToString();
-                            }));
+                            });
                     }
                 }
             },
@@ -812,7 +807,6 @@ public class NorviviaGrid
         lstCompare.AddRange(arrCompField);
 
         List<MyAjaxObject> lst1 = new List<MyAjaxObject>();
-        ReaderHelper.GetFunc func = null;
         using (IDataReader reader = da.ExecuteReader(DBAdapte.DBHelper.Format(da, strSQL1, ParamConverter.Parse(arrArgs1))))
         {
             if (lstCompare.Count == 0)
@@ -823,15 +817,15 @@ public class NorviviaGrid
                 }
             }
 
-            lst1 = ReaderHelper.ReadList<MyAjaxObject>(reader, func ?? (
-                func = delegate
+            lst1 = ReaderHelper.ReadList<MyAjaxObject>(reader,
+                delegate
                 {
                     MyAjaxObject o = new MyAjaxObject();
                     o[strKeyField] = reader[strKeyField];
 
                     AddObjectField(o, reader, lstCompare, "1");
                     return o;
-                })
+                }
             );
         }
 

@@ -96,8 +96,7 @@ public class NorviviaPrivHelper
             {
                 foreach (string item in privList)
                 {
-                    priv = item;
-                    if (priv == "admin")
+                    if (item == "admin")
                         return true;
                 }
 
@@ -108,8 +107,7 @@ public class NorviviaPrivHelper
             {
                 foreach (string item in privList)
                 {
-                    priv = item;
-                    if (priv == "audit")
+                    if (item == "audit")
                         return true;
                 }
 
@@ -120,8 +118,7 @@ public class NorviviaPrivHelper
             {
                 foreach (string item in privList)
                 {
-                    priv = item;
-                    if (priv == "base")
+                    if (item == "base")
                         return true;
                 }
                 return false;
@@ -133,8 +130,7 @@ public class NorviviaPrivHelper
         // result.
         foreach (string item in privList)
         {
-            priv = item;
-            strPrivStr = strPrivStr.Replace("[" + priv + "]", HasPriv(priv) ? "true" : "false");
+            strPrivStr = strPrivStr.Replace("[" + item + "]", HasPriv(item) ? "true" : "false");
         }
 
         return StringHelper.Judge(strPrivStr);

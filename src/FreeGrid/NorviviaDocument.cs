@@ -388,9 +388,9 @@ namespace FreeGrid
                 return "{ ctrls:" + cMain.GetJSON(bDesign) + ",checkscript : \"" + WebUsing.ClientHelper.GetClientScript(strCheckScript) + "\"}";
             }
             string str = StringHelper.LinkArray<KeyValuePair<string, NorviviaPageInit>>(dictPageInit, ",", kv => kv.Value.ToJSON(kv.Key));
-            string strKeys = StringHelper.LinkArray<NorviviaInfo>(lstDataKey, ",", info => info.ToJSON()); ;
-            string strRels = StringHelper.LinkArray<NorviviaInfo>(lstDataRel, ",", info => info.ToJSON()); ;
-            string strSources = StringHelper.LinkArray<NorviviaInfo>(lstSelectSource, ",", info => info.ToJSON()); ;
+            string strKeys = StringHelper.LinkArray<NorviviaInfo>(lstDataKey, ",", info => info.ToJSON());
+            string strRels = StringHelper.LinkArray<NorviviaInfo>(lstDataRel, ",", info => info.ToJSON());
+            string strSources = StringHelper.LinkArray<NorviviaInfo>(lstSelectSource, ",", info => info.ToJSON());
             return "{ init : [" + str + "],datakey : [" + strKeys + "],selectsource:[" + strSources + "],colrelations : [" + strRels
                 + "],ctrls:" + cMain.GetJSON(bDesign) + ",checkscript : \"" + WebUsing.ClientHelper.GetClientScript(strCheckScript) + "\""
                 + ",loadstart : \"" + WebUsing.ClientHelper.GetClientScript(strLoadStart) + "\""

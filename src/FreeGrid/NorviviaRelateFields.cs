@@ -51,7 +51,7 @@ namespace FreeGrid
             if (String.IsNullOrEmpty(strSelectSQL))
                 return;
 
-            strSelectSQL = NorviviaGrid.GetSQLStatement(strSelectSQL.ToString());
+            strSelectSQL = NorviviaGrid.GetSQLStatement(strSelectSQL);
             strSelectSQL = NorviviaScriptParser.ParseSQL(db, doc, strSelectSQL);
             using (IDataReader dr = db.ExecuteReader(strSelectSQL))
             {
@@ -87,8 +87,8 @@ namespace FreeGrid
             if (String.IsNullOrEmpty(strInsertSQL) || String.IsNullOrEmpty(strDeleteSQL))
                 return;
 
-            strDeleteSQL = NorviviaGrid.GetSQLStatement(strDeleteSQL.ToString());
-            strInsertSQL = NorviviaGrid.GetSQLStatement(strInsertSQL.ToString());
+            strDeleteSQL = NorviviaGrid.GetSQLStatement(strDeleteSQL);
+            strInsertSQL = NorviviaGrid.GetSQLStatement(strInsertSQL);
 
             String strFields = GetInnerControl().Value;
             DBAdapter db = doc.GetDBAdapter(strDB);
