@@ -654,9 +654,9 @@ public class NorviviaGrid
                         {
                             if (p_value != "" && p_value != null)
                             {
-                                path = string.Format("update {0} set {1}='{2}' where {3}='{4}'",
+                                string strSQL = string.Format("update {0} set {1}='{2}' where {3}='{4}'",
                                                         src.Src, src.Col, QuoteSqlValue(cellData.Value), key.Param, QuoteSqlValue(p_value));
-                                db.ExecuteCommand(path);
+                                db.ExecuteCommand(strSQL);
                             }
                             else
                             {
@@ -675,10 +675,10 @@ public class NorviviaGrid
                             colNames.AppendFormat("{0},", item[0]);
                             colValues.AppendFormat("'{0}',", QuoteSqlValue(item[1]));
                         }
-                        path = string.Format("insert into {0} ({1}) values ({2})",
+                        string strSQL = string.Format("insert into {0} ({1}) values ({2})",
                                                 key.Src, colNames.ToString().Substring(0, colNames.ToString().Length - 1), colValues.ToString().Substring(0, colValues.ToString().Length - 1));
 
-                        db.ExecuteCommand(path);
+                        db.ExecuteCommand(strSQL);
                     }
                 }
             }
